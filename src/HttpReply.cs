@@ -15,6 +15,11 @@ namespace RenleFen {
     public string NetworkError;
   }
 
+  /// <summary>HTTP taşıma: jsonBody null ise GET, değilse POST; bearer varsa jeton başlıklarıyla.</summary>
+  public interface IHttpTransport {
+    HttpReply Send(string url, string jsonBody, string bearer);
+  }
+
   /// <summary>Windows varsayılanı: HttpWebRequest tabanlı taşıma.</summary>
   public sealed class HttpTransport : IHttpTransport {
     static HttpTransport() {

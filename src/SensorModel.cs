@@ -22,6 +22,14 @@ namespace RenleFen {
     public override string ToString() { return Name + (Discrete ? "" : " (tümleşik)"); }
   }
 
+  /// <summary>Kart sensör kaynağı. Arayüz ve yayın iş parçacığı aynı anda çağırır;
+  /// uygulama kendi çağrılarını sıralar.</summary>
+  public interface ISensorSource : IDisposable {
+    IList<GpuInfo> Discover();
+    GpuSnapshot Read(GpuInfo gpu);   // kart artık okunamıyorsa null
+    string Diagnostics();
+  }
+
   /// <summary>Tek okumadaki GPU telemetrisi.</summary>
   public sealed class GpuSnapshot {
     public double? Temperature;       // GPU core °C
