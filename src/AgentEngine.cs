@@ -18,7 +18,7 @@ namespace RenleFen {
     private readonly bool demo;
     private GpuInfo gpu;
     private IList<GpuInfo> gpus = new List<GpuInfo>();
-    private Thread worker;
+    private volatile Thread worker;
     private volatile bool stopFlag;
     private string sessionToken, sessionId;
     private readonly Queue<Dictionary<string, object>> pending = new Queue<Dictionary<string, object>>();
@@ -187,6 +187,9 @@ namespace RenleFen {
           lock (sync) batch = pending.Take(50).ToList();
           if (batch.Count > 0) {
             var r = api.Ingest(sessionToken, batch);
+            // A send that outlasted StopStreaming's join belongs to a stopped or replaced worker;
+            // it leaves the queue, counters and state to the current one.
+            if (worker != Thread.CurrentThread) return;
             if (r.Ok) {
               // Only the sent count is dequeued; the queue front may have moved if trimming ran
               // meanwhile.

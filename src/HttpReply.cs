@@ -59,8 +59,9 @@ namespace RenleFen {
         var resp = wx.Response as HttpWebResponse;
         if (resp != null) {
           // GetResponse throws on 4xx/5xx; the JSON error body is still read here so the caller
-          // sees the server's error code.
-          using (resp) Fill(r, resp);   // HTTP hataları yanıt gövdesiyle gelir
+          // sees the server's error code. A body cut off mid-read counts as a network error.
+          try { using (resp) Fill(r, resp); }   // HTTP hataları yanıt gövdesiyle gelir
+          catch (Exception ex) { r.Status = 0; r.NetworkError = ex.GetType().Name + ": " + ex.Message; }
         } else {
           r.Status = 0;
           r.NetworkError = wx.Status.ToString() + ": " + wx.Message;

@@ -24,6 +24,8 @@ namespace RenleFen.Tests {
       { "agent/config", "{\"ok\":true}" }
     };
     public bool RouteFormOnly;
+    /// <summary>Holds ingest replies while reset; an answer keyed "op bearer" wins over the op's.</summary>
+    public readonly ManualResetEventSlim Gate = new ManualResetEventSlim(true);
     private int registered;
 
     public HttpReply Send(string url, string jsonBody, string bearer) {
@@ -33,7 +35,9 @@ namespace RenleFen.Tests {
       if (RouteFormOnly && !route) return new HttpReply { Status = 404, Body = "<html>yok</html>" };
       if (op == "agent/register")
         return new HttpReply { Status = 200, Body = "{\"ok\":true,\"agent_id\":\"GPG-ABCDE-FGH" + "JKLM"[registered++ % 4] + "\",\"agent_secret\":\"" + new string('b', 64) + "\"}" };
-      return new HttpReply { Status = 200, Body = Answers[op] };
+      if (op == "agent/ingest") Gate.Wait();
+      string body;
+      return new HttpReply { Status = 200, Body = Answers.TryGetValue(op + " " + bearer, out body) ? body : Answers[op] };
     }
 
     public List<Dictionary<string, object>> Sent(string op) {
@@ -52,6 +56,7 @@ namespace RenleFen.Tests {
     }
 
     public void Dispose() {
+      server.Gate.Set();
       foreach (var e in engines) e.Dispose();
       Directory.Delete(dir, true);
     }
@@ -139,6 +144,21 @@ namespace RenleFen.Tests {
       Assert.Null(e.PairWithCode("GPG-123456"));
       WaitFor(() => e.State == AgentState.Idle);
       Assert.StartsWith("Test oturumu bitti", e.StatusText);
+    }
+
+    [Fact]
+    public void PairAgain_WhileASendHangs_OldWorkerLeavesTheNewSession() {
+      string old = new string('a', 64), next = new string('c', 64);
+      server.Gate.Reset();
+      var e = Engine();
+      Assert.Null(e.PairWithCode("GPG-123456"));
+      WaitFor(() => server.Sent("agent/ingest").Count == 1);
+      server.Answers["agent/ingest " + old] = "{\"ok\":false,\"error\":\"session_closed\"}";
+      server.Answers["agent/pair"] = server.Answers["agent/pair"].Replace(old, next);
+      Assert.Null(e.PairWithCode("GPG-654321"));
+      server.Gate.Set();
+      WaitFor(() => server.Requests.Count(r => r.Item1 == "agent/ingest" && r.Item3 == next) > 1);
+      Assert.Equal(AgentState.Streaming, e.State);
     }
 
     [Fact]
