@@ -170,7 +170,7 @@ namespace RenleFen {
 
     private void Loop() {
       int failed = 0;
-      DateTime nextProbe = DateTime.UtcNow;
+      DateTime nextSend = DateTime.UtcNow;
       while (!stopFlag) {
         var t0 = DateTime.UtcNow;
         GpuSnapshot snap = null;
@@ -180,7 +180,7 @@ namespace RenleFen {
           if (snap.HasAny)
             lock (sync) { pending.Enqueue(snap.ToSample()); while (pending.Count > 120) pending.Dequeue(); }
         }
-        if (DateTime.UtcNow >= nextProbe) {
+        if (DateTime.UtcNow >= nextSend) {
           List<Dictionary<string, object>> batch;
           // The batch is copied under the lock and sent outside it, so the read path is never
           // blocked by the network.
@@ -212,11 +212,11 @@ namespace RenleFen {
               if (failed == 1 || failed % 10 == 0)
                 Set(AgentState.Streaming, "Gönderilemedi, yeniden deneniyor… (" + (r.Message ?? r.Error) + ")");
               // En fazla 15 sn beklemeli geri çekilme; kuyruk 120 örnekle sınırlı olduğu için sınırsız büyümez.
-              nextProbe = DateTime.UtcNow.AddMilliseconds(Math.Min(15000, 1000 * Math.Pow(2, Math.Min(4, failed))));
+              nextSend = DateTime.UtcNow.AddMilliseconds(Math.Min(15000, 1000 * Math.Pow(2, Math.Min(4, failed))));
             }
           }
-          // During back-off nextProbe is left alone, so the back-off wait is not overwritten.
-          if (failed == 0) nextProbe = DateTime.UtcNow.AddMilliseconds(IntervalMs);
+          // During back-off nextSend is left alone, so the back-off wait is not overwritten.
+          if (failed == 0) nextSend = DateTime.UtcNow.AddMilliseconds(IntervalMs);
         }
         // IntervalMs aralıklı döngü; durunca 50 ms içinde çık.
         var spent = (int)(DateTime.UtcNow - t0).TotalMilliseconds;

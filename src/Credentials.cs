@@ -32,7 +32,7 @@ namespace RenleFen {
 
     public string InstallationId { get; private set; }
     public string AgentId { get; private set; }
-    public string ServerKey { get; private set; }
+    public string Server { get; private set; }
     public string PreferredGpuId { get; set; }
 
     public CredentialStore(string filePath, ISecretProtector p) {
@@ -62,7 +62,7 @@ namespace RenleFen {
         // Kimlik, sunucuya ÖZGÜ. Başka sunucu = başka adlandırma alanı: kimlik devrolmaz.
         if (Json.Str(d, "server") == server) {
           AgentId = Json.Str(d, "agent_id");
-          ServerKey = server;
+          Server = server;
           var b64 = Json.Str(d, "secret");
           try {
             if (b64 != null)
@@ -79,7 +79,7 @@ namespace RenleFen {
     }
 
     public void SetCredentials(string server, string agentId, string agentSecret) {
-      ServerKey = server; AgentId = agentId; secret = agentSecret;
+      Server = server; AgentId = agentId; secret = agentSecret;
       Save();
     }
 
@@ -97,7 +97,7 @@ namespace RenleFen {
       // Without valid credentials the server, agent_id and secret fields are left out, which is
       // how Clear removes them from disk.
       if (HasCredentials) {
-        o["server"] = ServerKey;
+        o["server"] = Server;
         o["agent_id"] = AgentId;
         o["secret"] = Convert.ToBase64String(protector.Protect(Encoding.UTF8.GetBytes(secret)));
       }
