@@ -152,9 +152,8 @@ namespace RenleFen {
       if (!r.Ok) { var m = r.Message ?? r.Error; Set(AgentState.Error, m); return m; }
       sessionToken = r.Get("session_token");
       sessionId = r.Get("session_id");
-      var iv = Json.Int(r.Data, "ingest_interval_ms", 1000);
       // The server interval is clamped to 500–5000 ms; 200 becomes 500 and 10000 becomes 5000.
-      IntervalMs = Math.Max(500, Math.Min(5000, iv));
+      IntervalMs = Math.Max(500, Math.Min(5000, Json.Int(r.Data, "ingest_interval_ms", 1000)));
       if (!Ids.IsSecret(sessionToken)) { Set(AgentState.Error, "Sunucudan geçersiz oturum jetonu."); return "Sunucudan geçersiz oturum jetonu."; }
       // Samples left from a previous session must not be sent with the new token.
       lock (sync) pending.Clear();
